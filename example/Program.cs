@@ -194,7 +194,8 @@ internal static class Program
         {
             IEnumerable<string> rows = Shown(gui.m_recipeListRoot).Cast<RectTransform>()
                 .OrderByDescending(r => r.anchoredPosition.y)
-                .Select(r => r.anchoredPosition.y + " " + Label(r).text + (Label(r).color.a < 1f ? " (greyed)" : ""));
+                .Select(r => (r.anchoredPosition.y, label: Label(r)))
+                .Select(r => r.y + " " + r.label.text + (r.label.color.a < 1f ? " (greyed)" : ""));
             Console.WriteLine("rows: " + string.Join(" | ", rows));
         }
     }

@@ -126,7 +126,7 @@ internal sealed class World
 
     internal ItemDrop.ItemData NewItem(string prefab, int stack, int quality)
     {
-        ItemDrop.ItemData item = db.GetItemPrefab(prefab).GetComponent<ItemDrop>().m_itemData.Clone();
+        ItemDrop.ItemData item = Prefab(prefab).m_itemData.Clone();
         item.m_stack = stack;
         item.m_quality = quality;
         return item;

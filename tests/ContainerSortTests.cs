@@ -46,7 +46,7 @@ public class ContainerSortTests
         // In a chest held by another player the setting is kept, but nothing is sorted.
         Assert.Contains("\"Sort: ID\"", Host.Line(frames[20], "buttons"));
         Assert.Equal("Wood x5, Bronze x1", Host.Line(frames[20], "items"));
-        Assert.Equal("Midgard|200|5|30\t1\t1\n", File.ReadAllText(Path.Combine(folder, "BepInEx", "config", "sortingtweaks.valheim.containers.txt")));
+        Assert.Equal("Midgard|200|5|30\t1\t1\n", File.ReadAllText(Host.ConfigFile(folder, "sortingtweaks.valheim.containers.txt")));
     }
 
     [Fact]
@@ -54,7 +54,7 @@ public class ContainerSortTests
     {
         string folder = Host.NewFolder();
         Host.Run(folder, "open:chest", By, By, Direction);
-        string file = Path.Combine(folder, "BepInEx", "config", "sortingtweaks.valheim.containers.txt");
+        string file = Host.ConfigFile(folder, "sortingtweaks.valheim.containers.txt");
         Assert.Equal("Midgard|100|5|-52\t2\t0\n", File.ReadAllText(file));
         // A malformed line is skipped, and the lines after it still load.
         File.WriteAllText(file, "Midgard|1|2|3\tX\t1\nbroken\n" + File.ReadAllText(file));

@@ -53,7 +53,7 @@ public class FoodTweaksTests
         Assert.EndsWith("FilterFeast [Sorting Tweaks Eye] (open)", Host.Line(frames[2], "filters"));
         Assert.Contains("-32 Yggdrasil porridge (greyed)", Host.Line(frames[2], "rows"));
         Assert.Equal("0 Serpent stew (greyed)", Host.Line(frames[3], "rows"));
-        Assert.Contains("ShowUncraftable = True", File.ReadAllText(Path.Combine(folder, "BepInEx", "config", "sortingtweaks.valheim.cfg")));
+        Assert.Contains("ShowUncraftable = True", File.ReadAllText(Host.ConfigFile(folder, "sortingtweaks.valheim.cfg")));
 
         string[] next = Host.Run(folder, "open:cauldron");
         Assert.EndsWith("[Sorting Tweaks Eye] (open)", Host.Line(next[1], "filters"));

@@ -11,6 +11,8 @@ internal static class Host
 {
     internal static string NewFolder() => Directory.CreateTempSubdirectory("sortingtweaks-").FullName;
 
+    internal static string ConfigFile(string folder, string name) => Path.Combine(folder, "BepInEx", "config", name);
+
     /// <summary>What the host printed: first the loading, then one frame for each action.</summary>
     internal static string[] Run(string folder, params string[] args)
     {

@@ -12,7 +12,7 @@ public class PluginTests
         string[] frames = Host.Run(folder);
         Assert.Contains("Loading [Sorting Tweaks 1.1.0]", frames[0]);
         Assert.DoesNotContain("is not installed", frames[0]);
-        string config = File.ReadAllText(Path.Combine(folder, "BepInEx", "config", "sortingtweaks.valheim.cfg"));
+        string config = File.ReadAllText(Host.ConfigFile(folder, "sortingtweaks.valheim.cfg"));
         Assert.Contains("[Crafting]\n\n## Play only the click sound when switching between the Craft and Upgrade tab", config);
         Assert.Contains("# Default value: True\nQuietTabSwitch = True", config);
         Assert.Contains("[Interface]\n\n## Clicking a button with the mouse plays the select sound", config);
