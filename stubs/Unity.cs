@@ -158,16 +158,12 @@ namespace UnityEngine
             set => SetParent(value);
         }
 
-        public int childCount => children.Count;
-
         public void SetParent(Transform newParent)
         {
             parentTransform?.children.Remove(this);
             parentTransform = newParent;
             newParent?.children.Add(this);
         }
-
-        public Transform GetChild(int index) => children[index];
 
         public Transform Find(string childName) => children.FirstOrDefault(c => c.name == childName);
 
@@ -335,10 +331,8 @@ namespace UnityEngine
     {
         public Texture2D texture { get; private set; }
 
-        public Rect rect { get; private set; }
-
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit) =>
-            new Sprite { texture = texture, rect = rect };
+            new Sprite { texture = texture };
     }
 
     public class Material : Object
