@@ -138,6 +138,8 @@ internal static class ItemBiomes
     if (built || ObjectDB.instance == null || ZNetScene.instance == null || ObjectDB.instance.m_items.Count == 0) return;
     // Set first so the resolving in LogUnresolved cannot start a second build.
     built = true;
+    // Answers cached before the game data was loaded knew no sources.
+    resolved.Clear();
 
     foreach (var recipe in ObjectDB.instance.m_recipes)
     {

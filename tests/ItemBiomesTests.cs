@@ -44,6 +44,9 @@ public class ItemBiomesTests
     [Fact]
     public void CraftedItemsTakeTheirBiomeFromTheirSources()
     {
+        // Sorted once before the game data is loaded, Latest must still resolve once it is.
+        ItemDrop early = new GameObject("Latest", typeof(ItemDrop)).GetComponent<ItemDrop>();
+        Assert.Equal(9, ItemBiomes.Of(early.m_itemData));
         GameObject main = new GameObject("main", typeof(ObjectDB), typeof(ZNetScene));
         ObjectDB db = main.GetComponent<ObjectDB>();
         ItemDrop Item(string name)
