@@ -112,10 +112,9 @@ static class TabSound
 internal static class TrophyBiomes
 {
   /// <summary>
-  /// Matches ItemBiomes.Unknown, and ItemBiomes.Resolve compares the two as if they were the same
-  /// value.
+  /// ItemBiomes.Resolve compares this with its own Unknown, so the two are one value.
   /// </summary>
-  internal const int Unknown = 99;
+  internal const int Unknown = ItemBiomes.Unknown;
   // Meadows, Black Forest, Swamp, Mountain, Plains, Mistlands, Ashlands, DeepNorth, Sea.
   static readonly string[][] biomes =
   {
