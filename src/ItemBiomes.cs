@@ -188,12 +188,12 @@ internal static class ItemBiomes
   // A directly known item keeps its biome, any other item takes the earliest biome among its sources.
   static int Resolve(string name, HashSet<string> path)
   {
-    if (resolved.TryGetValue(name, out var known)) return known;
+    if (resolved.TryGetValue(name, out var cached)) return cached;
     // Trophies are checked before the listed items, so a trophy also listed in raw takes its
     // trophy biome.
-    var known2 = TrophyBiomes.Of(name);
-    if (known2 == Unknown && !raw.TryGetValue(name, out known2)) known2 = Unknown;
-    if (known2 != Unknown) return resolved[name] = known2;
+    var known = TrophyBiomes.Of(name);
+    if (known == Unknown && !raw.TryGetValue(name, out known)) known = Unknown;
+    if (known != Unknown) return resolved[name] = known;
     // path holds the items on the current chain. Meeting one again means a cycle, and that branch
     // gives Unknown.
     if (!path.Add(name)) return Unknown; // part of a cycle, and the other sources decide.
