@@ -134,11 +134,11 @@ namespace SortingTweaks
             // selection, the eye toggle and our ordering of the recipe list.
             harmony.Patch(apply, postfix: new HarmonyMethod(typeof(FoodTweaks), nameof(ApplyPostfix)));
 
-            MethodInfo preparationStation = AccessTools.Method(pluginType, "IsFoodStation");
-            if (preparationStation != null)
+            MethodInfo isFoodStation = AccessTools.Method(pluginType, "IsFoodStation");
+            if (isFoodStation != null)
             {
                 // Mead stations are not treated as food stations
-                harmony.Patch(preparationStation,
+                harmony.Patch(isFoodStation,
                     prefix: new HarmonyMethod(typeof(FoodTweaks), nameof(SkipMeadStation)));
             }
         }
