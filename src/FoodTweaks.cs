@@ -293,11 +293,11 @@ namespace SortingTweaks
         {
             // Any selection at all takes this path, not only a two-filter combination; a single
             // filter is ranked and filtered here too.
-            bool isCombo = selected.Count > 0;
+            bool anySelected = selected.Count > 0;
 
             // With nothing selected and uncraftable recipes shown, the list is left exactly as
             // Food Categories laid it out.
-            if (!isCombo && showUncraftable.Value)
+            if (!anySelected && showUncraftable.Value)
             {
                 // Nothing selected and nothing hidden, nothing of ours to do
                 return;
@@ -307,7 +307,7 @@ namespace SortingTweaks
             Func<Row, bool> shown = r => showUncraftable.Value || r.CanCraft;
 
             List<Row> order;
-            if (!isCombo)
+            if (!anySelected)
             {
                 // This station's food first, then everything that is not food
                 order = rows.Where(r => isFood(r.Item) && belongsToStation(r.Recipe, preparationStation)).Concat(
@@ -325,9 +325,9 @@ namespace SortingTweaks
             }
 
             // Rows left out are only deactivated, not destroyed
-            HashSet<Row> order_left = new HashSet<Row>(order);
+            HashSet<Row> kept = new HashSet<Row>(order);
             foreach (Row row in rows)
-                row.Element.SetActive(order_left.Contains(row));
+                row.Element.SetActive(kept.Contains(row));
 
             // Rows are placed by hand at multiples of the list spacing: with a spacing of 32, the
             // third shown row sits at y = -64.
