@@ -183,10 +183,9 @@ internal static class ContainerSort
                 int type = (int)item.m_shared.m_itemType;
                 // A type outside the table, or a missing table, compares by its raw enum number,
                 // so such items still get a stable place.
-                int category = typeToCategory == null || type < 0 || type >= typeToCategory.Length
+                return typeToCategory == null || type < 0 || type >= typeToCategory.Length
                     ? type
                     : typeToCategory[type];
-                return category;
             case SortBy.Biome:
                 return ItemBiomes.SortKey(item);
             default:
