@@ -85,7 +85,6 @@ internal static class ContainerSort
         // Patch Quick Stack Store's sort so the open container's setting drives their ordering while it runs.
         harmony.Patch(sortInternal,
             prefix: new HarmonyMethod(typeof(ContainerSort), nameof(SortInternalPrefix)),
-            postfix: null, transpiler: null,
             finalizer: new HarmonyMethod(typeof(ContainerSort), nameof(SortInternalFinalizer)));
         harmony.Patch(sortCompare,
             prefix: new HarmonyMethod(typeof(ContainerSort), nameof(SortComparePrefix)));
