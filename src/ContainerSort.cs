@@ -289,7 +289,7 @@ internal static class ContainerSort
                     + "\t" + (entry.Value.Ascending ? "1" : "0"));
             }
 
-            File.WriteAllLines(settingsPath, lines.ToArray());
+            File.WriteAllLines(settingsPath, lines);
         }
         catch (Exception ex)
         {
