@@ -3,7 +3,6 @@ using BepInEx;
 using BepInEx.Bootstrap;
 using BepInEx.Configuration;
 using HarmonyLib;
-using Object = UnityEngine.Object;
 
 namespace SortingTweaks;
 
