@@ -390,8 +390,7 @@ namespace SortingTweaks
 
         private static bool Matches(ItemDrop.ItemData item)
         {
-            bool usesHealth;
-            if (IsCombo(out usesHealth))
+            if (IsCombo(out bool usesHealth))
                 return item.m_shared.m_foodEitr > 0 && PairedValue(item, usesHealth) > 0;
 
             // With one filter selected, a match means Food Categories classifies the item into
@@ -405,8 +404,7 @@ namespace SortingTweaks
         {
             ItemDrop.ItemData.SharedData shared = item.m_shared;
 
-            bool usesHealth;
-            if (IsCombo(out usesHealth))
+            if (IsCombo(out bool usesHealth))
             {
                 float paired = PairedValue(item, usesHealth);
                 return comboScore.Value == ComboScore.Max
